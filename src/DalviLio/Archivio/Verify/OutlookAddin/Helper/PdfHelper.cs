@@ -1,18 +1,19 @@
 using System;
 using System.IO;
 using NLog;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Pdf.IO;
 using caltevia.Common.Core;
 using caltevia.Common.Core.Helper;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using Telerik.Windows.Documents.Core.Data;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using PdfSharpCore.Utils;
+using SixLabors.ImageSharp.PixelFormats;
 using Telerik.Windows.Documents.Fixed.FormatProviders.Pdf;
 using Telerik.Windows.Documents.Fixed.FormatProviders.Pdf.Export;
 using Telerik.Windows.Documents.Fixed.Model;
-using Telerik.Windows.Documents.Fixed.Model.Resources;
 using DalviLioArchivio.Verify.Common;
 using DalviLioArchivio.Verify.Common.Resources;
 
@@ -201,7 +202,13 @@ namespace DalviLio.Archivio.Verify.OutlookAddin.Helper
 				// The logo is expected next to the executing assembly; if it is missing, rendering
 				// fails and the exception is logged.
 				string logoPath = string.Format("{0}\\{1}", PathHelper.AssemblyPath, LOGO_FILENAME);
-				section.AddImage(logoPath);
+				// MigraDocCore loads images through an implementation that is set once, before
+				// the first image.
+				if (ImageSource.ImageSourceImpl == null)
+				{
+					ImageSource.ImageSourceImpl = new ImageSharpImageSource<Rgba32>();
+				}
+				section.AddImage(ImageSource.FromFile(logoPath));
 
 				CreateOverviewParagraph(doc, data);
 				CreateAttachmentTable(doc, data);
@@ -209,7 +216,7 @@ namespace DalviLio.Archivio.Verify.OutlookAddin.Helper
 
 				// Fonts are always embedded so the summary page renders the same on machines
 				// without the fonts installed.
-				var pdfRenderer = new PdfDocumentRenderer(true, PdfFontEmbedding.Always) { Document = doc };
+				var pdfRenderer = new PdfDocumentRenderer(true) { Document = doc };
 				pdfRenderer.RenderDocument();
 				pdfRenderer.PdfDocument.Save(tmpFilename);
 			}

@@ -1,0 +1,7 @@
+namespace caltevia.Common.Core.Logging
+{
+    public static class LogProvider
+    {
+        public static ILogger Current { get; set; }
+    }
+}
