@@ -143,7 +143,7 @@ namespace AddinExpress.MSO
             }
             catch (System.Exception ex)
             {
-                Console.Error.WriteLine("Add-in handler failed: " + ex);
+                Console.Error.WriteLine("Add-in handler failed: {0}: {1}", ex.GetType().Name, ex.Message);
             }
         }
 
