@@ -70,7 +70,7 @@ namespace DalviLio.Archivio.Verify.Tests
 
         public static string Text(string pdf)
         {
-            using (var process = Process.Start(new ProcessStartInfo("pdftotext", "\"" + pdf + "\" -") { RedirectStandardOutput = true, UseShellExecute = false }))
+            using (var process = Process.Start(new ProcessStartInfo("pdftotext", "-layout \"" + pdf + "\" -") { RedirectStandardOutput = true, UseShellExecute = false }))
             {
                 return process.StandardOutput.ReadToEnd();
             }
