@@ -59,8 +59,7 @@ namespace DalviLio.Archivio.Verify.Tests
         public void StartupSetsCultureCreatesSettingsAndFolderAndLogs()
         {
             Registry.CurrentUser.DeleteSubKeyTree(RegistryManager.KeyPath, false);
-            var log = Path.Combine(WorkFolder, "Verify.log");
-            var logLength = File.Exists(log) ? new FileInfo(log).Length : 0;
+            Directory.Delete(WorkFolder, true);
 
             new OutlookHost(1031, "tester").Load(new AddinModule());
 
@@ -68,7 +67,7 @@ namespace DalviLio.Archivio.Verify.Tests
             Assert.Equal("de-DE", Thread.CurrentThread.CurrentCulture.Name);
             Assert.NotNull(RegistryManager.GetValue(RegistryManager.FtpServer));
             Assert.True(Directory.Exists(WorkFolder));
-            Assert.True(new FileInfo(log).Length > logLength);
+            Assert.Contains("Logger init passed.", File.ReadAllText(Path.Combine(WorkFolder, "Verify.log")));
         }
 
         [Fact]
