@@ -24,17 +24,23 @@ namespace DalviLio.Archivio.Verify.Tests
     /// <summary>
     /// The add-in's jobs, driven through the Outlook stand-in as a user drives it.
     /// </summary>
-    public class AddinModuleTests
+    public class AddinModuleTests : IDisposable
     {
         private const string ArchiveButtonId = "adxRibbonButton_91a446919c1d4d79a03aef5d5f211902";
         private static readonly string WorkFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Contoso Labs", "DalviLioArchivio");
 
         private readonly OutlookHost host = new OutlookHost(1033, "tester");
         private readonly AddinModule addin = new AddinModule();
+        private readonly ModalAnswer modal = new ModalAnswer();
 
         public AddinModuleTests()
         {
             this.host.Load(this.addin);
+        }
+
+        public void Dispose()
+        {
+            this.modal.Dispose();
         }
 
         [Fact]
@@ -122,11 +128,8 @@ namespace DalviLio.Archivio.Verify.Tests
             var mail = this.host.Compose("two recipients");
             mail.To.AddRange(new[] { "a@example.org", "b@example.org" });
             MessageHelper.UpdateWorkflowAttachment(mail, new ArchiveObjectInfo());
-            using (var modal = new ModalAnswer())
-            {
-                Assert.False(this.host.Send());
-                Assert.Equal(new[] { StringResources.AddinModule_adxOutlookEvents_ItemSend_OnlyOneRecipientAllowedForVerifiedWorkflow }, modal.Messages);
-            }
+            Assert.False(this.host.Send());
+            Assert.Equal(new[] { StringResources.AddinModule_adxOutlookEvents_ItemSend_OnlyOneRecipientAllowedForVerifiedWorkflow }, this.modal.Messages);
             mail.To.RemoveAt(1);
             Assert.True(this.host.Send());
         }
@@ -172,11 +175,9 @@ namespace DalviLio.Archivio.Verify.Tests
             this.SendWorkflowMail(true);
             this.host.Open(1);
             var name = "Archive " + Guid.NewGuid().ToString("N");
-            using (var modal = new ModalAnswer(form => Upload(form, name)))
-            {
-                this.host.Click("Archiv");
-                Assert.Equal(new[] { StringResources.FTPDialoguebox_UploadSucceeded }, modal.Messages);
-            }
+            this.modal.Answer = form => Upload(form, name);
+            this.host.Click("Archiv");
+            Assert.Equal(new[] { StringResources.FTPDialoguebox_UploadSucceeded }, this.modal.Messages);
 
             var uploaded = Path.Combine(Files.NewFolder(), "uploaded.pdf");
             using (var client = new WebClient())
@@ -206,16 +207,14 @@ namespace DalviLio.Archivio.Verify.Tests
                 {
                     key.SetValue(RegistryManager.FtpServer, "localhost:1");
                 }
-                using (var modal = new ModalAnswer(form =>
+                this.modal.Answer = form =>
                 {
                     Upload(form, "unreachable");
                     stayedOpen = form.Visible;
                     form.Close();
-                }))
-                {
-                    this.host.Click("Archiv");
-                    Assert.StartsWith(string.Format(StringResources.FTPDialoguebox_UploadFailed_1param, string.Empty), modal.Messages.Single());
-                }
+                };
+                this.host.Click("Archiv");
+                Assert.StartsWith(string.Format(StringResources.FTPDialoguebox_UploadFailed_1param, string.Empty), this.modal.Messages.Single());
             }
             finally
             {
@@ -263,11 +262,8 @@ namespace DalviLio.Archivio.Verify.Tests
         private void AssertArchivRefuses(string message)
         {
             this.host.Open(1);
-            using (var modal = new ModalAnswer())
-            {
-                this.host.Click("Archiv");
-                Assert.Equal(new[] { message }, modal.Messages);
-            }
+            this.host.Click("Archiv");
+            Assert.Equal(new[] { message }, this.modal.Messages);
         }
 
         private RibbonButton Button(string label)

@@ -12,9 +12,15 @@ namespace DalviLio.Archivio.Verify.Tests
     using Xunit;
     using PdfReader = PdfSharpCore.Pdf.IO.PdfReader;
 
-    public class PdfHelperTests
+    public class PdfHelperTests : IDisposable
     {
         private readonly string output = Path.Combine(Files.NewFolder(), "merged.pdf");
+        private readonly ModalAnswer modal = new ModalAnswer();
+
+        public void Dispose()
+        {
+            this.modal.Dispose();
+        }
 
         [Fact]
         public void MergeKeepsEveryPageInOrderAndSummaryPageListsTheWorkflow()
@@ -54,11 +60,8 @@ namespace DalviLio.Archivio.Verify.Tests
             var notPdf = Path.Combine(Files.NewFolder(), "notes.pdf");
             File.WriteAllText(notPdf, "not a pdf");
 
-            using (var modal = new ModalAnswer())
-            {
-                Assert.False(PdfHelper.MergePdfs(new[] { Files.Pdf("one.pdf", 1), notPdf }, this.output));
-                Assert.Equal(new[] { string.Format(StringResources.PdfHelper_MergePdfs_CouldNotOpenFileToMerge_1param, notPdf) }, modal.Messages);
-            }
+            Assert.False(PdfHelper.MergePdfs(new[] { Files.Pdf("one.pdf", 1), notPdf }, this.output));
+            Assert.Equal(new[] { string.Format(StringResources.PdfHelper_MergePdfs_CouldNotOpenFileToMerge_1param, notPdf) }, this.modal.Messages);
             Assert.False(File.Exists(this.output));
         }
 

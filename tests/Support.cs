@@ -14,14 +14,14 @@ namespace DalviLio.Archivio.Verify.Tests
 
     /// <summary>
     /// Answers the modal windows that a job opens: message boxes are read and closed, any other
-    /// form is handed to the answer once.
+    /// form is handed to Answer once, which closes it unless a test says otherwise.
     /// </summary>
     internal sealed class ModalAnswer : IDisposable
     {
         private readonly Timer timer = new Timer { Interval = 100 };
         private readonly HashSet<Form> seen = new HashSet<Form>();
 
-        public ModalAnswer(Action<Form> answer = null)
+        public ModalAnswer()
         {
             this.timer.Tick += (sender, e) =>
             {
@@ -33,13 +33,16 @@ namespace DalviLio.Archivio.Verify.Tests
                     {
                         this.Messages.Add((string)message);
                     }
-                    form.BeginInvoke(message != null ? new Action(form.Close) : () => answer(form));
+                    var answer = message != null ? f => f.Close() : this.Answer;
+                    form.BeginInvoke(new Action(() => answer(form)));
                 }
             };
             this.timer.Start();
         }
 
         public List<string> Messages { get; } = new List<string>();
+
+        public Action<Form> Answer { get; set; } = form => form.Close();
 
         public void Dispose()
         {
