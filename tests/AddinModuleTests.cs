@@ -3,7 +3,6 @@ namespace DalviLio.Archivio.Verify.Tests
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
-    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Net;

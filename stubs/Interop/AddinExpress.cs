@@ -132,7 +132,7 @@ namespace AddinExpress.MSO
         public void OnAction(string controlId, object context)
         {
             var button = (ADXRibbonButton)this.Control(controlId);
-            Guarded(() => button.OnClick?.Invoke(button, new RibbonControl { Id = controlId, Context = context }, false));
+            Guarded(() => button.Click(new RibbonControl { Id = controlId, Context = context }));
         }
 
         internal static void Guarded(Action handler)
@@ -212,7 +212,12 @@ namespace AddinExpress.MSO
         public ImageList ImageList { get; set; }
         public ADXRibbonXControlSize Size { get; set; }
 
-        public ADXRibbonOnAction_EventHandler OnClick;
+        public event ADXRibbonOnAction_EventHandler OnClick;
+
+        internal void Click(IRibbonControl control)
+        {
+            this.OnClick?.Invoke(this, control, false);
+        }
     }
 
     public class ADXOutlookAppEvents : Component
