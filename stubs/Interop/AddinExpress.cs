@@ -50,7 +50,7 @@ namespace AddinExpress.MSO
     public class ADXAddinModule : Component
     {
         public const string AddinsKey = @"Software\Microsoft\Office\Outlook\Addins\";
-        internal static readonly XNamespace Ns = "http://schemas.microsoft.com/office/2009/07/customui";
+        public static readonly XNamespace CustomUINamespace = "http://schemas.microsoft.com/office/2009/07/customui";
         private static readonly Dictionary<string, ADXRibbons> RibbonIds = new Dictionary<string, ADXRibbons>
         {
             { "Microsoft.Outlook.Mail.Read", ADXRibbons.msrOutlookMailRead },
@@ -113,7 +113,7 @@ namespace AddinExpress.MSO
             var e = new ADXRibbonBeforeLoadEventArgs
             {
                 RibbonID = ribbonId,
-                Xml = new XElement(Ns + "customUI", new XElement(Ns + "ribbon", new XElement(Ns + "tabs", tabs))).ToString()
+                Xml = new XElement(CustomUINamespace + "customUI", new XElement(CustomUINamespace + "ribbon", new XElement(CustomUINamespace + "tabs", tabs))).ToString()
             };
             Guarded(() => this.OnRibbonBeforeLoad?.Invoke(this, e));
             return e.Xml;
@@ -179,7 +179,7 @@ namespace AddinExpress.MSO
             var name = this is ADXRibbonTab ? "tab" : this is ADXRibbonGroup ? "group" : "button";
             var idMso = (this as ADXRibbonTab)?.IdMso;
             var element = new XElement(
-                ADXAddinModule.Ns + name,
+                ADXAddinModule.CustomUINamespace + name,
                 idMso != null ? new XAttribute("idMso", idMso) : new XAttribute("id", this.Id),
                 idMso != null ? null : new XAttribute("label", this.Caption),
                 new XAttribute("getVisible", "GetVisible"));

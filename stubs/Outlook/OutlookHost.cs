@@ -24,7 +24,19 @@ namespace OutlookStandIn
     public class OutlookHost
     {
         public const int HostMajorVersion = 16;
-        private static readonly XNamespace Ns = "http://schemas.microsoft.com/office/2009/07/customui";
+        private static readonly XNamespace Ns = ADXAddinModule.CustomUINamespace;
+        private static readonly HashSet<string> AddinFolders = new HashSet<string>();
+
+        static OutlookHost()
+        {
+            // An add-in's dependencies are found in its own folder, whatever version it asks
+            // for, as when Outlook loads it with its folder as application base.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) => AddinFolders
+                .Select(folder => Path.Combine(folder, new AssemblyName(e.Name).Name + ".dll"))
+                .Where(File.Exists)
+                .Select(Assembly.LoadFrom)
+                .FirstOrDefault();
+        }
 
         public OutlookHost(int uiLanguage, string userName)
         {
@@ -171,14 +183,7 @@ namespace OutlookStandIn
 
         private static IEnumerable<Type> AddinModuleTypes(string assemblyPath)
         {
-            // An add-in's dependencies are found in its own folder, whatever version it asks
-            // for, as when Outlook loads it with its folder as application base.
-            var folder = Path.GetDirectoryName(Path.GetFullPath(assemblyPath));
-            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
-            {
-                var path = Path.Combine(folder, new AssemblyName(e.Name).Name + ".dll");
-                return File.Exists(path) ? Assembly.LoadFrom(path) : null;
-            };
+            AddinFolders.Add(Path.GetDirectoryName(Path.GetFullPath(assemblyPath)));
             Type[] types;
             try
             {
