@@ -173,6 +173,7 @@ namespace DalviLio.Archivio.Verify.Tests
         {
             this.SendWorkflowMail(true);
             this.host.Open(1);
+            this.host.App.Explorer.Selected = new OutlookMail { Subject = "Other" };
             var name = "Archive " + Guid.NewGuid().ToString("N");
             this.modal.Answer = form => Upload(form, name);
             this.host.Click("Archiv");

@@ -7,7 +7,7 @@ namespace OutlookStandIn
 
     public static class Program
     {
-        private const string Usage = "commands: compose [subject], to <address>, attach <file>, detach <name>, send, list, open <n>, ribbon, click <label>, save <folder>, close, quit";
+        private const string Usage = "commands: compose [subject], to <address>, attach <file>, detach <name>, send, list, select <n>, open <n>, ribbon, click <label>, save <folder>, close, quit";
 
         [STAThread]
         public static int Main(string[] args)
@@ -59,6 +59,7 @@ namespace OutlookStandIn
                         Console.WriteLine("{0}: {1} to {2} [{3}]", i + 1, mail.Subject, string.Join(", ", mail.To), string.Join(", ", mail.Files.Select(a => a.FileName)));
                     }
                     break;
+                case "select": host.App.Explorer.Selected = host.Mails[int.Parse(argument) - 1]; break;
                 case "open": host.Open(int.Parse(argument)); break;
                 case "ribbon":
                     foreach (var button in host.Ribbon())

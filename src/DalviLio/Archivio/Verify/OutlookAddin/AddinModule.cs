@@ -742,11 +742,11 @@ namespace DalviLio.Archivio.Verify.OutlookAddin
                                 Attachment attachment = attachments[i];
                                 comHelper.Add(attachment);
                             }
+
+                            this.ShowForm(selectedMail, workflowInfo);
                         }
                     }
                 }
-                // Reached with null workflowInfo when there is no active inspector or mail item.
-                this.ShowForm(workflowInfo);
             }
             catch (Exception ex)
             {
@@ -754,71 +754,29 @@ namespace DalviLio.Archivio.Verify.OutlookAddin
             }
         }
 
-        private void ShowForm(ArchiveObjectInfo workflowInfo)
+        private void ShowForm(MailItem mail, ArchiveObjectInfo workflowInfo)
         {
-            Explorer activeExplorer = null;
-            Selection selection = null;
-            MailItem mail = null;
-
             try
             {
-                activeExplorer = this.OutlookApp.ActiveExplorer();
-                if (activeExplorer != null)
-                {
-                    try
-                    {
-                        // Reading Selection can throw while an explorer is closing, so a failure
-                        // is treated as no selection.
-                        selection = activeExplorer.Selection;
-                    }
-                    catch
-                    {
-                        // Selection not available fires from time to time (General Exception) if explorer.close through double click
+                var form = new FTPDialoguebox(
+                 mail,
+                 this.HostMajorVersion,
+                 workflowInfo,
+                 (inf) =>
+                 {                        
+                     // Merging runs as a callback from the upload dialog. A false result shows
+                     // an error and is also handed back to the dialog.
+                     var result = this.CreateCombinedPDF(mail, inf);
+                     
+                     if (!result)
+                     {
+                         MessageBoxHelper.ShowError(DalviLioArchivio.Verify.Common.Resources.StringResources.AddinModule_ShowForm_PDFMergeFailed);
+                      }
 
-                        selection = null;
-                    }
+                     return result;
+                 });
 
-                    if (selection == null)
-                    {
-                        return;
-                    }
-
-                    // The archive dialog works on the explorer selection, not the inspector. It
-                    // needs exactly one selected item.
-                    if (selection.Count > 1)
-                    {
-                        return;
-                    }
-                    
-                    mail = selection[1] as MailItem;
-
-                    if (mail == null)
-                    {
-                        _logger.WarnException("Could not find mail.", new GUIWorker.Exceptions.BaseException("Select_Mail"));
-
-                        return;
-                    }
-
-                    var form = new FTPDialoguebox(
-                     mail,
-                     this.HostMajorVersion,
-                     workflowInfo,
-                     (inf) =>
-                     {                        
-                         // Merging runs as a callback from the upload dialog. A false result shows
-                         // an error and is also handed back to the dialog.
-                         var result = this.CreateCombinedPDF(mail, inf);
-                         
-                         if (!result)
-                         {
-                             MessageBoxHelper.ShowError(DalviLioArchivio.Verify.Common.Resources.StringResources.AddinModule_ShowForm_PDFMergeFailed);
-                          }
-
-                         return result;
-                     });
-
-                    form.ShowDialog();                        
-                }
+                form.ShowDialog();                        
                 return;
             }
             catch (GUIWorker.Exceptions.BaseException bex)
@@ -828,18 +786,6 @@ namespace DalviLio.Archivio.Verify.OutlookAddin
             catch (Exception ex)
             {
                 _logger.ErrorException("Undefined_Error", ex);
-            }
-            finally
-            {
-                if (activeExplorer != null)
-                {
-                    Marshal.ReleaseComObject(activeExplorer);
-                }
-
-                if (selection != null)
-                {
-                    Marshal.ReleaseComObject(selection);
-                }
             }
         }
 
