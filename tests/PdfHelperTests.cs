@@ -4,6 +4,7 @@ namespace DalviLio.Archivio.Verify.Tests
     using System.Collections.Generic;
     using System.IO;
     using System.Text;
+    using System.Text.RegularExpressions;
     using DalviLio.Archivio.Verify.OutlookAddin.Helper;
     using DalviLioArchivio.Verify.Common;
     using DalviLioArchivio.Verify.Common.Resources;
@@ -68,9 +69,7 @@ namespace DalviLio.Archivio.Verify.Tests
         [Fact]
         public void PdfWithDamagedCrossReferenceIsMergedThroughTheConverter()
         {
-            var damaged = Files.Pdf("damaged.pdf", 2);
-            var content = Encoding.ASCII.GetString(File.ReadAllBytes(damaged));
-            File.WriteAllBytes(damaged, Encoding.ASCII.GetBytes(content.Substring(0, content.LastIndexOf("startxref")) + "startxref\n12\n%%EOF\n"));
+            var damaged = Damage(Files.Pdf("damaged.pdf", 2));
             Assert.Throws<PdfReaderException>(() => PdfReader.Open(damaged, PdfDocumentOpenMode.Import));
 
             Assert.True(PdfHelper.MergePdfs(new[] { damaged }, this.output));
@@ -96,10 +95,22 @@ namespace DalviLio.Archivio.Verify.Tests
                 Assert.NotNull(source.AcroForm);
             }
 
-            Assert.True(PdfHelper.MergePdfs(new[] { form }, this.output));
+            // A damaged copy goes through the converter, whose output still holds the form.
+            var damaged = Path.Combine(Path.GetDirectoryName(form), "damaged.pdf");
+            File.Copy(form, damaged);
 
-            Assert.Equal(1, PageCount(this.output));
-            Assert.Contains("Jane Filled", Files.Text(this.output));
+            Assert.True(PdfHelper.MergePdfs(new[] { form, Damage(damaged) }, this.output));
+
+            Assert.Equal(2, PageCount(this.output));
+            Assert.Equal(2, Regex.Matches(Files.Text(this.output), "Jane Filled").Count);
+        }
+
+        private static string Damage(string pdf)
+        {
+            var latin1 = Encoding.GetEncoding("ISO-8859-1");
+            var content = latin1.GetString(File.ReadAllBytes(pdf));
+            File.WriteAllBytes(pdf, latin1.GetBytes(content.Substring(0, content.LastIndexOf("startxref")) + "startxref\n12\n%%EOF\n"));
+            return pdf;
         }
 
         private static int PageCount(string pdf)

@@ -1,6 +1,6 @@
 // Stand-in for Telerik's PdfFormatProvider, which no package registry serves. It hands the
 // conversion on to iTextSharp.LGPLv2.Core: Import parses the PDF (iText rebuilds a damaged
-// cross-reference table), Export writes its pages anew as a plain PDF.
+// cross-reference table), Export writes the document anew, its form fields included.
 namespace Telerik.Windows.Documents.Fixed.Model
 {
     using System.Collections.Generic;
@@ -27,7 +27,6 @@ namespace Telerik.Windows.Documents.Fixed.FormatProviders.Pdf
 {
     using System.IO;
     using System.Linq;
-    using iTextSharp.text;
     using iTextSharp.text.pdf;
     using Telerik.Windows.Documents.Fixed.FormatProviders.Pdf.Export;
     using Telerik.Windows.Documents.Fixed.Model;
@@ -44,14 +43,7 @@ namespace Telerik.Windows.Documents.Fixed.FormatProviders.Pdf
 
         public void Export(RadFixedDocument document, Stream output)
         {
-            var target = new Document();
-            var copy = new PdfCopy(target, output);
-            target.Open();
-            foreach (var page in document.Pages)
-            {
-                copy.AddPage(copy.GetImportedPage(document.Reader, page));
-            }
-            target.Close();
+            new PdfStamper(document.Reader, output).Close();
         }
     }
 }

@@ -56,36 +56,33 @@ namespace DalviLio.Archivio.Verify.OutlookAddin.Helper
 							// If pdfsharp is aware of any error while opening the pdf file open with Telerik
 							_logger.WarnException(string.Format("Error opening '{0}'. Trying to convert file to compatible format...", filename), ex);
 
-							using (tmpFile = new TemporaryFile("pdf", ""))
+							tmpFile = new TemporaryFile("pdf", "");
+							using (var str = new FileStream(filename, FileMode.Open, FileAccess.Read))
 							{
-								using (var str = new FileStream(filename, FileMode.Open))
+								var cnv = new PdfFormatProvider();
+								RadFixedDocument fixedDoc = cnv.Import(str);
+
+								// A zero-page import is treated as a failure here, so an empty
+								// document is never silently merged; the outer catch reports
+								// it and the whole merge stops.
+								if (fixedDoc.Pages.Count < 1)
 								{
-									var cnv = new PdfFormatProvider();
-									RadFixedDocument fixedDoc = cnv.Import(str);
-
-									// A zero-page import is treated as a failure here, so an empty
-									// document is never silently merged; the outer catch reports
-									// it and the whole merge stops.
-									if (fixedDoc.Pages.Count < 1)
-									{
-										throw new Exception("Telerik was unable to open a pdf. Document contains 0 pages.");
-									}
-
-									// PDF/A-1b is requested for the converted copy so PDFsharp can
-									// reopen it; the temporary file exists only until the using
-									// block ends, after sourceDoc has been opened from it.
-									cnv.ExportSettings.ComplianceLevel = PdfComplianceLevel.PdfA1B;
-									using (Stream s = File.OpenWrite(tmpFile.Filename))
-									{
-										cnv.Export(fixedDoc, s);
-									}
+									throw new Exception("Telerik was unable to open a pdf. Document contains 0 pages.");
 								}
 
-								// sourceDoc is opened in Import mode from the temporary file, and
-								// the finally block disposes it after CopyPages has run, so pages
-								// are copied while the file still exists.
-								sourceDoc = PdfReader.Open(tmpFile.Filename, PdfDocumentOpenMode.Import);
+								// PDF/A-1b is requested for the converted copy so PDFsharp can
+								// reopen it.
+								cnv.ExportSettings.ComplianceLevel = PdfComplianceLevel.PdfA1B;
+								using (Stream s = File.OpenWrite(tmpFile.Filename))
+								{
+									cnv.Export(fixedDoc, s);
+								}
 							}
+
+							// sourceDoc is opened in Import mode from the temporary file, and
+							// the finally block disposes it after CopyPages has run, so pages
+							// are copied while the file still exists.
+							sourceDoc = PdfReader.Open(tmpFile.Filename, PdfDocumentOpenMode.Import);
 						}
 
 						// copy
@@ -160,13 +157,15 @@ namespace DalviLio.Archivio.Verify.OutlookAddin.Helper
 					{
 						// iTextSharp reads from the source document's path, not from the PDFsharp
 						// object, so the form is flattened from the file on disk.
-						iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(sourceDocument.FullPath);
-						iTextSharp.text.pdf.PdfStamper stamper = new iTextSharp.text.pdf.PdfStamper(reader, fs);
-						stamper.FormFlattening = true;
-						stamper.FreeTextFlattening = true;
-						// Closing the stamper writes the flattened document into fs; it must
-						// finish before the temporary file is reopened below.
-						stamper.Close();
+						using (iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(sourceDocument.FullPath))
+						{
+							iTextSharp.text.pdf.PdfStamper stamper = new iTextSharp.text.pdf.PdfStamper(reader, fs);
+							stamper.FormFlattening = true;
+							stamper.FreeTextFlattening = true;
+							// Closing the stamper writes the flattened document into fs; it must
+							// finish before the temporary file is reopened below.
+							stamper.Close();
+						}
 					}
 
 					// Open flattend document, without trying to copy the acro form.
