@@ -116,7 +116,12 @@ namespace caltevia.Common.Core.Helper
                 }
                 else
                 {
-                    // There is no file to remove, so this counts as success.
+                    // There is no file to remove, so this counts as success; a folder created for
+                    // it is removed all the same.
+                    if (!String.IsNullOrWhiteSpace(_directoryName) && Directory.Exists(_directoryName))
+                    {
+                        Directory.Delete(_directoryName);
+                    }
                     return true;
                 }                
             }
@@ -192,8 +197,8 @@ namespace caltevia.Common.Core.Helper
                 while (File.Exists(_filename))
                 {
                     _directoryName = Path.Combine(tempname, Guid.NewGuid().ToString("N"));
-                    _filename = Path.Combine(tempname, string.Format("{0}.{1}",
-                        Guid.NewGuid().ToString("N"), extension));
+                    _filename = Path.Combine(_directoryName, string.Format("{0}.{1}",
+                        filename, extension));
                 }
 
                 // Create directory
