@@ -327,10 +327,10 @@ namespace DalviLio.Archivio.Verify.OutlookAddin
                 // the helper.
                 using (var comHelper = new COMHelper())
                 {
-                    var inspector1 = inspector as Inspector;
-                    if (inspector1 != null)
+                    var currentInspector = inspector as Inspector;
+                    if (currentInspector != null)
                     {
-                        var item = inspector1.CurrentItem;
+                        var item = currentInspector.CurrentItem;
                         comHelper.Add(item);
                         this.UpdateButtonsState(item as MailItem);
                     }
@@ -352,21 +352,20 @@ namespace DalviLio.Archivio.Verify.OutlookAddin
                 return;
             }
 
-            var pdfOrPicFileAttached = false;
+            var verifiableFileAttached = false;
             var dalvilioFileAttached = false;
-            var readOnly = false;
+            var unsent = false;
 
             using (var comHelper = new COMHelper())
             {
                 Attachments attachments = mailItem.Attachments;
                 comHelper.Add(attachments);
 
-                // readOnly is true here for mails that have not been sent. Such mails enable
-                // Verify when they carry a bare PDF. Sent mails enable Verify only through a
-                // .dalvilio file.
+                // Mails that have not been sent enable Verify when they carry a bare PDF. Sent
+                // mails enable Verify only through a .dalvilio file.
                 if (!mailItem.Sent)
                 {
-                    readOnly = true;
+                    unsent = true;
                 }
 
                 for (int i = 1; i <= attachments.Count; i++)
@@ -377,20 +376,20 @@ namespace DalviLio.Archivio.Verify.OutlookAddin
                     // Any workflow file enables Verify, whatever the mail's state.
                     if (attachment.FileName.ToLower().EndsWith(".dalvilio"))
                     {
-                        pdfOrPicFileAttached = true;
+                        verifiableFileAttached = true;
                         dalvilioFileAttached = true;
                     }
                     else if (attachment.FileName.ToLower().EndsWith(".pdf"))
                     {
-                        if (readOnly)
+                        if (unsent)
                         {
-                            pdfOrPicFileAttached = true;
+                            verifiableFileAttached = true;
                         }
                     }
                 }
             }
 
-            if (!pdfOrPicFileAttached)
+            if (!verifiableFileAttached)
             {
                 this.adxRibbonButton_VerifyCompose.Enabled = false;
                 this.adxRibbonButton_VerifyRead.Enabled = false;
@@ -402,7 +401,7 @@ namespace DalviLio.Archivio.Verify.OutlookAddin
             }
 
             // Archive needs a workflow file and a mail that has been sent.
-            if (dalvilioFileAttached && !readOnly)
+            if (dalvilioFileAttached && !unsent)
             {
                 this.adxRibbonButton_Archive.Enabled = true;
             }
@@ -416,17 +415,17 @@ namespace DalviLio.Archivio.Verify.OutlookAddin
         {
             try
             {
-                var onlyoneRecipientWarning = false;
+                var onlyOneRecipientWarning = false;
                 using (var comHelper = new COMHelper())
                 {
                     var mail = e.Item as MailItem;
 
                     if (mail != null)
                     {
-                        Recipients recipient = mail.Recipients;
-                        comHelper.Add(recipient);
+                        Recipients recipients = mail.Recipients;
+                        comHelper.Add(recipients);
 
-                        if (recipient != null)
+                        if (recipients != null)
                         {
                             Attachments attachments = mail.Attachments;
                             comHelper.Add(attachments);
@@ -446,14 +445,14 @@ namespace DalviLio.Archivio.Verify.OutlookAddin
                             // A mail carrying a workflow file may go to one recipient only.
                             // Sending is cancelled before Outlook sends it, and the user is told
                             // why.
-                            if (dalvilioFileAttached && recipient.Count > 1)
+                            if (dalvilioFileAttached && recipients.Count > 1)
                             {
-                                onlyoneRecipientWarning = true;
+                                onlyOneRecipientWarning = true;
                             }
                         }
                     }
                 }
-                if (onlyoneRecipientWarning == true)
+                if (onlyOneRecipientWarning == true)
                 {
                     e.Cancel = true;
                     MessageBoxHelper.ShowInfo(DalviLioArchivio.Verify.Common.Resources.StringResources.AddinModule_adxOutlookEvents_ItemSend_OnlyOneRecipientAllowedForVerifiedWorkflow);
@@ -762,11 +761,11 @@ namespace DalviLio.Archivio.Verify.OutlookAddin
                  mail,
                  this.HostMajorVersion,
                  workflowInfo,
-                 (inf) =>
+                 (info) =>
                  {                        
                      // Merging runs as a callback from the upload dialog. A false result shows
                      // an error and is also handed back to the dialog.
-                     var result = this.CreateCombinedPDF(mail, inf);
+                     var result = this.CreateCombinedPDF(mail, info);
                      
                      if (!result)
                      {
@@ -843,14 +842,14 @@ namespace DalviLio.Archivio.Verify.OutlookAddin
         }
 
 
-        private bool LastWorkflowItemIsCurrentUser(ArchiveObjectInfo VerificationsInfo, string currentUser)
+        private bool LastWorkflowItemIsCurrentUser(ArchiveObjectInfo workflowInfo, string currentUser)
         {
-            if (VerificationsInfo.VerificationsInfo != null)
+            if (workflowInfo.VerificationsInfo != null)
             {
                 var result = false;
                 // Only the last entry counts, because each iteration overwrites result. An empty
                 // list returns false.
-                foreach (VerificationInfo info in VerificationsInfo.VerificationsInfo)
+                foreach (VerificationInfo info in workflowInfo.VerificationsInfo)
                 {
                     if (info.Employee == currentUser)
                     {
