@@ -187,9 +187,9 @@ namespace DalviLio.Archivio.Verify.OutlookAddin.Helper
 		/// <summary>
 		/// Generates the final page pdf which can be used as a attachment
 		/// </summary>
-		/// <param name="tmpFilename">Output filename</param>
+		/// <param name="outputFile">Output filename</param>
 		/// <param name="data">The needed data</param>
-		public static void GenerateFinalPagePdf(string tmpFilename, ArchiveObjectInfo data)
+		public static void GenerateFinalPagePdf(string outputFile, ArchiveObjectInfo data)
 		{
 			try
 			{
@@ -217,7 +217,7 @@ namespace DalviLio.Archivio.Verify.OutlookAddin.Helper
 				// without the fonts installed.
 				var pdfRenderer = new PdfDocumentRenderer(true) { Document = doc };
 				pdfRenderer.RenderDocument();
-				pdfRenderer.PdfDocument.Save(tmpFilename);
+				pdfRenderer.PdfDocument.Save(outputFile);
 			}
 			catch (Exception ex)
 			{
