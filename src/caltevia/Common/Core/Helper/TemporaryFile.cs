@@ -167,27 +167,27 @@ namespace caltevia.Common.Core.Helper
                 extension = extension.TrimStart('.');
             }
 
-            string tempname = Path.GetTempPath();
+            string tempPath = Path.GetTempPath();
 
             // If filename is empy, use default naming
             if (String.IsNullOrWhiteSpace(filename))
             {
                 // Setup file name
-                _filename = Path.Combine(tempname, string.Format("{0}.{1}",
+                _filename = Path.Combine(tempPath, string.Format("{0}.{1}",
                     Guid.NewGuid().ToString("N"), extension));
 
                 // A fresh GUID is drawn until the name is not taken, so an existing file is never
                 // reused.
                 while (File.Exists(_filename))
                 {
-                    _filename = Path.Combine(tempname, string.Format("{0}.{1}",
+                    _filename = Path.Combine(tempPath, string.Format("{0}.{1}",
                         Guid.NewGuid().ToString("N"), extension));
                 }
             }
             else
             {
                 // Set up directory name
-                _directoryName = Path.Combine(tempname, Guid.NewGuid().ToString("N"));
+                _directoryName = Path.Combine(tempPath, Guid.NewGuid().ToString("N"));
 
                 // Setup file name
                 _filename = Path.Combine(_directoryName, string.Format("{0}.{1}",
@@ -196,7 +196,7 @@ namespace caltevia.Common.Core.Helper
                 // Ensure it's really unique
                 while (File.Exists(_filename))
                 {
-                    _directoryName = Path.Combine(tempname, Guid.NewGuid().ToString("N"));
+                    _directoryName = Path.Combine(tempPath, Guid.NewGuid().ToString("N"));
                     _filename = Path.Combine(_directoryName, string.Format("{0}.{1}",
                         filename, extension));
                 }
